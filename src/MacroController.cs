@@ -1,5 +1,4 @@
 using DuloGames.UI;
-using FunkyCode;
 using SPARTA.DataStructure;
 using SPARTA.Managers;
 using System;
@@ -352,7 +351,7 @@ namespace SPARTA.Controllers {
             if (!func_canUseKey(key)) {
                 return;
             }
-            if (_macro_single_entry_list.childCount + macroDataHelper.GetCount() > 500) {
+            if (_macro_single_entry_list.childCount + macroDataHelper.GetCount() >= 500) {
                 return;
             }
             // A second key-down for a key already held is ignored, so one hold records one press
@@ -431,15 +430,12 @@ namespace SPARTA.Controllers {
             if (!activeProfile.ContainsMacro(_activeMacro._macro_id))
                 return;
 
-            DataStructure.ST_MACRO_DATA md = activeProfile.GetMacroData(_activeMacro._macro_id);
-
-            // Consecutive scrolls merge. When the macro's stored last step is a scroll, the amount
-            // is added to it instead of adding a new step. The cast truncates toward zero, so dt
-            // 0.1 gives 3 and dt -0.5 gives -18.
-            if (md.data.Count > 0 && md.data[md.data.Count - 1].type == 2) {
-                var last_data = md.data[md.data.Count - 1];
-                last_data.scroll_angle += (int)(dt * 36f);
-                _macro_single_entry_list.GetChild(md.data.Count - 1).GetComponent<MacroSingleEntry>().func_setMouseScroll(last_data.scroll_angle);
+            // Consecutive scrolls merge. When the recording's last buffered step is a scroll, the
+            // amount is added to it instead of adding a new step. The cast truncates toward zero,
+            // so dt 0.1 gives 3 and dt -0.5 gives -18.
+            MacroData last_data = macroDataHelper.GetDataElementByIndex(macroDataHelper.GetCount() - 1);
+            if (last_data != null && last_data.Type == 2) {
+                last_data.Scroll += (int)(dt * 36f);
             } else {
                 if (stopwatch.IsRunning) {
                     stopwatch.Stop();
@@ -501,6 +497,8 @@ namespace SPARTA.Controllers {
                 return;
             }
             DataStructure.ST_MACRO_DATA macroData = activeProfile.GetMacroData(_activeMacro._macro_id);
+            // Hand-made steps gather in a buffer of their own and are flushed below.
+            macroDataHelper = new MacroDataHelper();
             int value;
             KeyCode key;
             if (_dropdown_new_entry_mode.value == 0) {
@@ -536,7 +534,7 @@ namespace SPARTA.Controllers {
                 }
             }
 
-            Manager.instance.func_saveProfileToJsonFile();
+            func_updateEntriesUIAfterRecordStop(false);
         }
 
         void func_scrollToBottom() {
@@ -585,15 +583,16 @@ namespace SPARTA.Controllers {
             }
         }
 
-        // Called when recording stops: Update UI with buffered data
-        void func_updateEntriesUIAfterRecordStop() {
+        // Called when recording stops, and after steps are added by hand (without the stop-click
+        // trim): Update UI with buffered data
+        void func_updateEntriesUIAfterRecordStop(bool trimStopClick = true) {
             if (macroDataHelper == null) {
                 return;
             }
 
             int totalCount = macroDataHelper.GetCount();
 
-            int trimCount = func_getStopRecordTrimCount(totalCount);
+            int trimCount = trimStopClick ? func_getStopRecordTrimCount(totalCount) : 0;
             // Buffered steps past entriesToUpdate are never added to the list or the profile.
             int entriesToUpdate = UnityEngine.Mathf.Max(0, totalCount - trimCount);
             var activeProfile = ProfileManager._activeProfile;
@@ -626,6 +625,8 @@ namespace SPARTA.Controllers {
                     });
                 }
             }
+
+            Manager.instance.func_saveProfileToJsonFile();
 
             // Scroll to bottom
             Invoke("func_scrollToBottom", 0.02f);
