@@ -112,10 +112,8 @@ namespace SPARTA.Controllers {
                 var data = Marshal.PtrToStructure<KBDLLHOOKSTRUCT>(lParam);
                 KeyCode key = VirtualKeyToKeyCode((int)data.vkCode);
                 int message = (int)wParam;
-                if (key != KeyCode.None && (message == WM_KEYDOWN || message == WM_SYSKEYDOWN)) {
-                    _events.Enqueue((key, true));
-                } else if (key != KeyCode.None && (message == WM_KEYUP || message == WM_SYSKEYUP)) {
-                    _events.Enqueue((key, false));
+                if (key != KeyCode.None && (message == WM_KEYDOWN || message == WM_SYSKEYDOWN || message == WM_KEYUP || message == WM_SYSKEYUP)) {
+                    _events.Enqueue((key, message == WM_KEYDOWN || message == WM_SYSKEYDOWN));
                 }
             }
             return CallNextHookEx(_keyboardHook, nCode, wParam, lParam);

@@ -5,7 +5,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
@@ -322,7 +321,7 @@ namespace UnityEngine {
 
     public static class Application {
         // Set by the host: the folder the program keeps its files in.
-        public static string persistentDataPath { get; set; } = Directory.GetCurrentDirectory();
+        public static string persistentDataPath { get; set; }
     }
 
     public static class Debug {
