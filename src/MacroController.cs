@@ -259,10 +259,9 @@ namespace SPARTA.Controllers {
             switch (md.type) {
                 case 0:
                 case 1: {
-                        KeyCode key = KeyCode.None;
-                        // If value is neither a KeyCode name nor a number, key stays KeyCode.None,
+                        // If value is neither a KeyCode name nor a number, key is KeyCode.None,
                         // and that is what gets saved.
-                        Enum.TryParse<KeyCode>(value, out key);
+                        Enum.TryParse(value, out KeyCode key);
                         md.key_code = (int)key;
                         single_macro_entry.func_setKeyboardKey(key);
                         break;
@@ -365,8 +364,7 @@ namespace SPARTA.Controllers {
             // a recording gets no leading delay.
             if (stopwatch.IsRunning) {
                 stopwatch.Stop();
-                int elapsedMilliseconds = (int)stopwatch.ElapsedMilliseconds;
-                func_addDelay(elapsedMilliseconds);
+                func_addDelay((int)stopwatch.ElapsedMilliseconds);
             }
 
             stopwatch.Restart();
@@ -410,8 +408,7 @@ namespace SPARTA.Controllers {
             }
             if (stopwatch.IsRunning) {
                 stopwatch.Stop();
-                int elapsedMilliseconds = (int)stopwatch.ElapsedMilliseconds;
-                func_addDelay(elapsedMilliseconds);
+                func_addDelay((int)stopwatch.ElapsedMilliseconds);
             }
             stopwatch.Restart();
 
@@ -439,12 +436,10 @@ namespace SPARTA.Controllers {
             } else {
                 if (stopwatch.IsRunning) {
                     stopwatch.Stop();
-                    int elapsedMilliseconds = (int)stopwatch.ElapsedMilliseconds;
-                    func_addDelay(elapsedMilliseconds);
+                    func_addDelay((int)stopwatch.ElapsedMilliseconds);
                 }
                 stopwatch.Restart();
-                int angle = (int)(dt * 36f);
-                func_addScroll(angle);
+                func_addScroll((int)(dt * 36f));
             }
 
             Manager.instance.func_saveProfileToJsonFile();
@@ -481,7 +476,7 @@ namespace SPARTA.Controllers {
         public void func_changeNewSingleEntryMode(int value) {
             // Modes are 0 press and release, 1 scroll, 2 delay, 3 press only and 4 release only.
             // The key field serves modes 0, 3 and 4.
-            _input_new_entry_key.transform.parent.gameObject.SetActive((value == 0 || value == 3 || value == 4));
+            _input_new_entry_key.transform.parent.gameObject.SetActive(value == 0 || value == 3 || value == 4);
             _input_new_entry_scroll.transform.parent.gameObject.SetActive(value == 1);
             _input_new_entry_delay.transform.parent.gameObject.SetActive(value == 2);
             _input_new_entry_key.text = "";
@@ -513,14 +508,13 @@ namespace SPARTA.Controllers {
                 func_addDelay(50);
                 func_addKeyboard(key, false);
             } else {
-                value = 0;
                 // Dropdown values differ from stored types: dropdown 1 is type 2 (scroll) and
                 // dropdown 2 is type 3 (delay).
                 switch (_dropdown_new_entry_mode.value) {
                     case 3:
                     case 4:
                         key = (KeyCode)Enum.Parse(typeof(KeyCode), _input_new_entry_key.text);
-                        func_addKeyboard(key, _dropdown_new_entry_mode.value == 3 ? true : false);
+                        func_addKeyboard(key, _dropdown_new_entry_mode.value == 3);
                         break;
                     case 1:
                         // Text that is not an integer gives 0, and a zero step is still added.
