@@ -417,7 +417,7 @@ namespace SPARTA.Controllers {
             Manager.instance.func_saveProfileToJsonFile();
         }
 
-        void event_onMouseScroll(float dt)
+        void event_onMouseScroll(float scrollDelta)
         {
             UnityEngine.Debug.Log("event_onMouseScroll");
             if (_grabbedSingleEntry || _activeMacro == null || !_record)
@@ -429,17 +429,17 @@ namespace SPARTA.Controllers {
 
             // Consecutive scrolls merge. When the recording's last buffered step is a scroll, the
             // amount is added to it instead of adding a new step. The cast truncates toward zero,
-            // so dt 0.1 gives 3 and dt -0.5 gives -18.
+            // so a delta of 0.1 gives 3 and -0.5 gives -18.
             MacroData last_data = macroDataHelper.GetDataElementByIndex(macroDataHelper.GetCount() - 1);
             if (last_data != null && last_data.Type == 2) {
-                last_data.Scroll += (int)(dt * 36f);
+                last_data.Scroll += (int)(scrollDelta * 36f);
             } else {
                 if (stopwatch.IsRunning) {
                     stopwatch.Stop();
                     func_addDelay((int)stopwatch.ElapsedMilliseconds);
                 }
                 stopwatch.Restart();
-                func_addScroll((int)(dt * 36f));
+                func_addScroll((int)(scrollDelta * 36f));
             }
 
             Manager.instance.func_saveProfileToJsonFile();
